@@ -12,7 +12,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using AlnoTor;
 
 namespace Circle {
 public sealed class Finding {public string id,level,title,detail;public int count;public List<string> examples=new List<string>();}

@@ -24,7 +24,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using AlnoTor;
 
 namespace Circle {
 public sealed class Package : IDisposable {

@@ -60,7 +60,7 @@ namespace Circle
 
 		private static WAProfile[] Current(Game g, out string hash)
 		{
-			return ProfileFiles.Current(g, Name, Prefix, Toc, Generate, out hash);
+			return ProfileFiles.Current<WAProfile>(g, Name, Prefix, Toc, Generate, out hash);
 		}
 
 		public static object Read(Game g)
