@@ -89,6 +89,10 @@ static class Fixture {
         throw new TimeoutException(path);
     }
 
+    public static string Folder() {
+        return Directory.CreateDirectory(Guid.NewGuid().ToString("N")).FullName;
+    }
+
     public static string Beside(string name) {
         return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
     }

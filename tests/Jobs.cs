@@ -57,7 +57,7 @@ public class Jobs {
         string root = Game();
         Compile(root + "/Wow.exe", "class Wow { static void Main(string[] args) { System.IO.File.WriteAllText(\"launched\", \"yes\"); } }");
         Assert.True(Ok(new { action = "launchGame", root, standardLaunch = true })["started"]);
-        Assert.Equal("yes", Wait(root + "/launched"));
+        Assert.Equal("yes", Wait(root + "/launched", "yes"));
     }
 
     [Fact]
