@@ -307,7 +307,7 @@ public sealed class Host : Form {
                 if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled) AccountError(view, "Не удалось загрузить cp.wowcircle.net · " + e.WebErrorStatus);
             };
             core.ProcessFailed += delegate { AccountError(view, "Сеанс прерван. Откройте кабинет заново."); };
-            core.Navigate("https://cp.wowcircle.net/login");
+            core.Navigate(AccountPolicy.Login);
         } catch when (view != account || IsDisposed) { }
     }
 

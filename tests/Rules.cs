@@ -75,4 +75,20 @@ public class Rules {
         Assert.DoesNotContain("Skada", notes);
         Assert.Null(Catalog.Overlap(game, null));
     }
+
+    [Fact]
+    public void AccountPolicyAllowsOnlyTheAccountRoutes() {
+        Assert.True(AccountPolicy.Allowed(AccountPolicy.Login));
+        Assert.True(AccountPolicy.Allowed("https://cp.weltarel.net/profile/"));
+        Assert.True(AccountPolicy.Allowed("https://cp.weltarel.net/verify?code=1"));
+        Assert.True(AccountPolicy.Allowed("https://cp.weltarel.net/profile?pmtry=2"));
+        Assert.False(AccountPolicy.Allowed("https://cp.weltarel.net/profile?tab=2"));
+        Assert.False(AccountPolicy.Allowed("https://cp.weltarel.net/admin"));
+        Assert.False(AccountPolicy.Allowed("http://cp.weltarel.net/login"));
+        Assert.False(AccountPolicy.Allowed("https://cp.weltarel.net:8443/login"));
+        Assert.False(AccountPolicy.Allowed("https://evil.example/login"));
+        Assert.False(AccountPolicy.Allowed("https://user@cp.weltarel.net/login"));
+        Assert.False(AccountPolicy.Allowed("https://cp.weltarel.net/login#step"));
+        Assert.False(AccountPolicy.Allowed("https://cp.weltarel.net/login\\"));
+    }
 }
