@@ -62,7 +62,7 @@ static class Updater {
                 var clock = Stopwatch.StartNew();
                 while (!(ready = signal.WaitOne(250)) && !started.HasExited && clock.ElapsedMilliseconds < Patience) { }
             }
-        } catch (Exception) { ready = false; }
+        } catch (Exception) { }  // ready stays false, so the old files go back
         if (!ready) {
             foreach (string name in placed) Remove(Path.Combine(app, name));
             foreach (string name in parked) Move(old, app, name);

@@ -248,14 +248,12 @@ function hideAccount() {
 }
 
 function updatesView() {
-  const info = el('div', { className: 'row' });
-  if (update) info.append(update);
   return el('div', null, el('div', { className: 'row' }, button('Проверить обновления', () => run(async () => {
     const found = await call({ action: 'checkUpdate' });
     const text = { unconfigured: 'Сервер обновлений не настроен (update-server.txt).', empty: 'На сервере нет выпуска.', current: 'Установлена последняя версия.' }[found.state];
     update = text ? el('span', null, text) : el('span', null, 'Доступна версия ' + found.version + ' · ' + (found.size / 1048576).toFixed(1) + ' МБ  ',
       button('Установить', () => run(() => call({ action: 'installUpdate' })), true));
-  }), true)), info);
+  }), true)), el('div', { className: 'row' }, update));
 }
 
 /** Pushed while installUpdate runs, so the locked view is redrawn here. */
