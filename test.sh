@@ -1,7 +1,7 @@
 #!/bin/sh
 # Builds everything and runs all tests under Mono, with Xvfb for the windows. As root, the tests
 # run as nobody, since Mono counts root as a Windows administrator and the code refuses some jobs
-# to administrators; they run from a copy that nobody can read.
+# to administrators; they run from a copy that the user nobody can read.
 set -e
 cd "$(dirname "$0")"
 sh build.sh tests/Tests.csproj

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the few Windows calls that Mono lacks and the jobs reach (kernel32 CreateFile,
  * shell32 SHObjectProperties, ole32 CoCreateInstance of the shell's file dialog). It is mapped
- * for Mono in place of those DLLs by the config that stubs/build.sh writes; nothing here runs on
+ * for Mono in place of those DLLs by the config that build.sh writes; nothing here runs on
  * Windows. Failures are reported through errno as the Win32 code, which Mono hands to
  * Marshal.GetLastWin32Error.
  */
