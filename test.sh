@@ -10,7 +10,7 @@ chmod 755 "$run"
 mkdir -m 777 "$run/tmp"
 cp -r tests/bin/Debug/net48 "$run/bin"
 cp bin/stubs/libwin32.so "$run/bin/"
-sed "s|$(pwd)/bin/stubs/|$run/bin/|" bin/stubs/mono.config > "$run/bin/mono.config"
+sed "s|$(pwd)/bin/stubs/|$run/bin/|g" bin/stubs/mono.config > "$run/bin/mono.config"
 Xvfb -displayfd 1 -nolisten tcp > "$run/display" 2>/dev/null &
 xvfb=$!
 while [ ! -s "$run/display" ]; do sleep 0.2; done
@@ -18,6 +18,7 @@ trap 'kill $xvfb; rm -rf "$run"' EXIT
 user=""
 [ "$(id -u)" = 0 ] && user="setpriv --reuid=65534 --regid=65534 --clear-groups"
 status=0
+cd "$run/bin"
 DISPLAY=":$(cat "$run/display")" HOME="$run/tmp" TMPDIR="$run/tmp" MONO_CONFIG="$run/bin/mono.config" $user \
   mono "$run/bin/xunit.console.exe" "$run/bin/Tests.dll" -parallel none "$@" > "$run/out.txt" 2>&1 || status=$?
 cat "$run/out.txt"
