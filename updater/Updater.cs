@@ -4,8 +4,8 @@
  * to end, unpacks the release that Download accepted, swaps the app's files for the new ones and
  * starts the new app with --updated. Once the new app's Confirm sets Local\ObsavikReady-<id>, the
  * old files and the archive go, which lets Confirm remove the stage. When the new app ends first,
- * the signal never comes or a step fails, the old files go back and the old app starts with
- * --update-failed.
+ * the signal never comes (the new app is then ended) or a step fails, the old files go back and
+ * the old app starts with --update-failed.
  */
 using System;
 using System.Collections.Generic;
@@ -61,6 +61,8 @@ static class Updater {
             using (var started = Start(app, "--updated " + id)) {
                 var clock = Stopwatch.StartNew();
                 while (!(ready = signal.WaitOne(250)) && !started.HasExited && clock.ElapsedMilliseconds < Patience) { }
+                // The old files can go back only once nothing runs from the new ones.
+                if (!ready && !started.HasExited) { started.Kill(); started.WaitForExit(); }
             }
         } catch (Exception) { }  // ready stays false, so the old files go back
         if (!ready) {
