@@ -304,7 +304,7 @@ public sealed class Host : Form {
                 if (view != account || IsDisposed) return;
                 if (e.IsSuccess && AccountPolicy.Allowed(core.Source)) view.BringToFront();
                 // Cancelled loads, including those blocked above, are not reported as errors.
-                if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled) AccountError(view, "Не удалось загрузить cp.wowcircle.net · " + e.WebErrorStatus);
+                if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled) AccountError(view, "Не удалось загрузить " + AccountPolicy.Login + " · " + e.WebErrorStatus);
             };
             core.ProcessFailed += delegate { AccountError(view, "Сеанс прерван. Откройте кабинет заново."); };
             core.Navigate(AccountPolicy.Login);
