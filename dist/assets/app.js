@@ -41,7 +41,7 @@ async function call(request) {
   if (reply.ok) return reply.data;
   if (reply.code === 'write-denied' && !request.askWindows && changes.includes(request.action)) {
     const answer = await ask(reply.error + '\n\nЕсли настроить доступ один раз, все программы вашей учётной записи Windows смогут изменять содержимое трёх папок этой игры: Interface\\AddOns, ObsavikBackups, .ObsavikWork.\n\nДля разового действия Windows запросит права только на него.',
-      [['grant', 'Настроить один раз и повторить', true], ['once', 'Разрешить только это действие'], ['cancel', 'Отмена']]);
+      [['grant', 'Настроить один раз и повторить', true], ['once', 'Только сейчас'], ['cancel', 'Отмена']]);
     if (answer === 'once') return call(Object.assign({}, request, { askWindows: true }));
     if (answer !== 'grant') throw new Cancelled();
     status('Подтвердите настройку доступа в Windows…');
@@ -61,6 +61,8 @@ function ask(text, buttons, content) {
     dialog.replaceChildren(el('div', null, text, content,
       el('div', { className: 'row' }, buttons.map(([value, label, primary]) => button(label, () => { dialog.close(); resolve(value); }, primary)))));
     dialog.oncancel = () => resolve('cancel');
+    // Host's account view lies over the page; render places it again once the dialog is closed.
+    hideAccount();
     dialog.showModal();
   });
 }
@@ -169,14 +171,19 @@ async function copyGame() {
   await ask('Копия создана и выбрана:\n' + game.root, [['ok', 'OK', true]]);
 }
 
-/** A select of the characters found under WTF/Account, or text fields when none were found. */
+/**
+ * A select of the characters found under WTF/Account, led by the current one when it isn't among
+ * them, or text fields when none were found.
+ */
 function person(people, current) {
   if (!people.length) return [el('input', { type: 'text', placeholder: 'Персонаж', value: current ? current.character : '' }), el('input', { type: 'text', placeholder: 'Мир', value: current ? current.realm : '' })];
-  const select = el('select', null, people.map((p, i) => el('option', { value: i, selected: !!current && p.character === current.character && p.realm === current.realm }, p.character + ' · ' + p.realm)));
+  const same = p => !!current && p.character === current.character && p.realm === current.realm;
+  const list = current && !people.some(same) ? [current].concat(people) : people;
+  const select = el('select', { people: list }, list.map((p, i) => el('option', { value: i, selected: same(p) }, p.character + ' · ' + p.realm)));
   return [select];
 }
-function picked(fields, people) {
-  const p = fields.length === 1 ? people[fields[0].value] : { character: fields[0].value.trim(), realm: fields[1].value.trim() };
+function picked(fields) {
+  const p = fields.length === 1 ? fields[0].people[fields[0].value] : { character: fields[0].value.trim(), realm: fields[1].value.trim() };
   return { character: p.character, realm: p.realm };
 }
 
@@ -195,7 +202,7 @@ function weakAurasView() {
     el('div', { className: 'row' },
       button('Добавить персонажа', () => { rows.push(row(null)); redraw(); }),
       button('Сохранить', () => run(async () => {
-        const saved = rows.map(r => Object.assign(picked(r.fields, profiles.people), { template: r.template.value.trim(), spells: r.spells.value.split(/[\s,]+/).filter(Boolean).map(Number) }));
+        const saved = rows.map(r => Object.assign(picked(r.fields), { template: r.template.value.trim(), spells: r.spells.value.split(/[\s,]+/).filter(Boolean).map(x => /^\d{1,6}$/.test(x) ? Number(x) : 0) }));
         game = await call({ action: 'saveProfiles', root: game.root, hash: profiles.hash, profiles: saved });
         await loadProfiles();
         return 'Профили WeakAuras сохранены.';
@@ -208,7 +215,7 @@ function elvView() {
   const fields = person(elv.people);
   const action = el('select', null, Object.keys(elvActions).map(key => el('option', { value: key }, elvActions[key])));
   const save = template => run(async () => {
-    game = await call({ action: 'saveElvProfile', root: game.root, hash: elv.hash, elv: Object.assign(template.character ? template : picked(fields, elv.people), { template: template.template || action.value }) });
+    game = await call({ action: 'saveElvProfile', root: game.root, hash: elv.hash, elv: Object.assign(template.character ? template : picked(fields), { template: template.template || action.value }) });
     await loadElv();
   });
   return el('div', null,
@@ -297,7 +304,13 @@ $('diagnose').onclick = () => run(diagnose);
 $('properties').onclick = () => run(async () => { await call({ action: 'gameProperties', root: game.root }); });
 $('copy').onclick = () => run(copyGame);
 $('launch').onclick = () => run(launch);
-document.querySelectorAll('#tabs button').forEach(b => { b.onclick = () => { tab = b.dataset.tab; render(); }; });
+// Profiles and ElvUI actions already read are read again when their tab is opened.
+document.querySelectorAll('#tabs button').forEach(b => { b.onclick = () => {
+  tab = b.dataset.tab;
+  if (tab === 'weakauras' && profiles) run(loadProfiles);
+  else if (tab === 'elvui' && elv) run(loadElv);
+  else render();
+}; });
 addEventListener('resize', () => { if (tab === 'account' && accountShown) placeAccount(); });
 
 if (host) {
