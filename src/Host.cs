@@ -106,12 +106,13 @@ public sealed class Host : Form {
             view.Settings.AreDefaultContextMenusEnabled = false;
             view.Settings.AreHostObjectsAllowed = false;
             view.Settings.IsStatusBarEnabled = false;
-            // Cancels every navigation whose URI is not exactly Home.
+            // Cancels every navigation whose URI is not exactly Home. Those cancelled loads don't
+            // count as failures below.
             view.NavigationStarting += delegate(object s, CoreWebView2NavigationStartingEventArgs e) { e.Cancel = e.Uri != Home; };
             view.NewWindowRequested += delegate(object s, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; };
             view.DownloadStarting += delegate(object s, CoreWebView2DownloadStartingEventArgs e) { e.Cancel = true; };
             view.WebMessageReceived += Receive;
-            view.NavigationCompleted += delegate(object s, CoreWebView2NavigationCompletedEventArgs e) { if (!e.IsSuccess) Fail(); };
+            view.NavigationCompleted += delegate(object s, CoreWebView2NavigationCompletedEventArgs e) { if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled) Fail(); };
             // Only browser or renderer process exits trigger the fallback; other failure kinds are
             // just logged.
             view.ProcessFailed += delegate(object s, CoreWebView2ProcessFailedEventArgs e) { Log("Process " + e.ProcessFailedKind + " " + e.Reason + " " + e.ExitCode); if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited || e.ProcessFailedKind == CoreWebView2ProcessFailedKind.RenderProcessExited) Fail(); };
