@@ -113,10 +113,10 @@ namespace Circle {
             SafeAccessTokenHandle token;
             if (!OpenProcessToken(caller.Handle, 8, out token)) throw new Win32Exception(Marshal.GetLastWin32Error());
             using (token) {
-                WindowsIdentity caller2 = new WindowsIdentity(token.DangerousGetHandle());
-                Game.Check(caller2.User != null && caller2.User.IsAccountSid() && !caller2.IsSystem && !caller2.IsAnonymous,
+                WindowsIdentity identity = new WindowsIdentity(token.DangerousGetHandle());
+                Game.Check(identity.User != null && identity.User.IsAccountSid() && !identity.IsSystem && !identity.IsAnonymous,
                     "Нужна учётная запись пользователя Windows.");
-                return caller2;
+                return identity;
             }
         }
 

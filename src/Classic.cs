@@ -425,10 +425,10 @@ namespace Circle
                 layout.Controls.Add(new Label { AutoSize = true, MaximumSize = new System.Drawing.Size(500, 0), UseMnemonic = false, Text = "Windows ограничивает запись в папке игры.\n" + root + "\n\nЕсли настроить доступ один раз, все программы вашей учётной записи Windows смогут изменять содержимое трёх папок этой игры.\n\nInterface\\AddOns\nObsavikBackups\n.ObsavikWork\n\nДля разовой установки Windows запросит права только на это действие.", Margin = new Padding(0, 0, 0, 10) });
                 // Each call appends a full-width button with the given dialog result, so the
                 // buttons stack in call order.
-                Button no(string label, DialogResult result, bool primary) { Button b = new Button { Text = label, DialogResult = result, AutoSize = true, Dock = DockStyle.Fill, FlatStyle = FlatStyle.Flat, ForeColor = primary ? Color.Black : ForeColor, BackColor = primary ? accent : surface, Padding = new Padding(8, 5, 8, 5), Margin = new Padding(0, 6, 0, 0), Cursor = Cursors.Hand }; b.FlatAppearance.BorderSize = 0; layout.Controls.Add(b); return b; }
-                no("Настроить один раз и установить", DialogResult.Yes, true);
-                no("Разрешить только эту установку", DialogResult.No, false);
-                Button cancel = no("Отмена", DialogResult.Cancel, false);
+                Button option(string label, DialogResult result, bool primary) { Button b = new Button { Text = label, DialogResult = result, AutoSize = true, Dock = DockStyle.Fill, FlatStyle = FlatStyle.Flat, ForeColor = primary ? Color.Black : ForeColor, BackColor = primary ? accent : surface, Padding = new Padding(8, 5, 8, 5), Margin = new Padding(0, 6, 0, 0), Cursor = Cursors.Hand }; b.FlatAppearance.BorderSize = 0; layout.Controls.Add(b); return b; }
+                option("Настроить один раз и установить", DialogResult.Yes, true);
+                option("Разрешить только эту установку", DialogResult.No, false);
+                Button cancel = option("Отмена", DialogResult.Cancel, false);
                 form.Controls.Add(layout); form.CancelButton = cancel;
                 // Focus starts on Cancel, so pressing Enter right away does not grant access.
                 form.Shown += delegate { cancel.Focus(); };

@@ -51,16 +51,16 @@ namespace Circle {
             // Keys are root-relative paths with a leading backslash, such as "\WTF\Config.wtf".
             var map = files.ToDictionary(f => f.FullName.Substring(game.Root.Length), f => f, Game.Ignore);
             if (useVirtual) {
-                var secondveil = Game.Child(virtualSource, "WTF");
-                Game.Check(Directory.Exists(secondveil), "Не удалось открыть вторую папку WTF в VirtualStore.");
-                var secondFiles = new List<FileInfo>(); Walk(secondveil, secondFiles, new List<string>());
+                var virtualWtf = Game.Child(virtualSource, "WTF");
+                Game.Check(Directory.Exists(virtualWtf), "Не удалось открыть вторую папку WTF в VirtualStore.");
+                var secondFiles = new List<FileInfo>(); Walk(virtualWtf, secondFiles, new List<string>());
                 foreach (var source in secondFiles) {
                     // Taken relative to virtualSource, these keys line up with the main map. A
                     // VirtualStore file wins when the root has no file at that key or its own file
                     // is older.
-                    string folderPath = source.FullName.Substring(virtualSource.Length);
-                    if (!map.TryGetValue(folderPath, out FileInfo previous) || source.LastWriteTimeUtc > previous.LastWriteTimeUtc)
-                        map[folderPath] = source;
+                    string relative = source.FullName.Substring(virtualSource.Length);
+                    if (!map.TryGetValue(relative, out FileInfo previous) || source.LastWriteTimeUtc > previous.LastWriteTimeUtc)
+                        map[relative] = source;
                 }
             }
             long required = map.Values.Sum(f => f.Length);

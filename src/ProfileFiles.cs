@@ -32,23 +32,23 @@ namespace Circle
 		/// </summary>
 		internal static string Literal(string s) { return "'" + string.Concat(Utf.GetBytes(s).Select(b => "\\" + b.ToString("D3", System.Globalization.CultureInfo.InvariantCulture))) + "'"; }
 
-		internal static T[] Current<T>(Game g, string Name, string Prefix, string Toc, Func<T[], string> Generate, out string hash)
+		internal static T[] Current<T>(Game g, string name, string prefix, string toc, Func<T[], string> generate, out string hash)
 		{
-			string folder = Game.Child(g.Addons, Name);
+			string folder = Game.Child(g.Addons, name);
 			hash = "";
 			if (!Directory.Exists(folder)) return new T[0];
-			string lua = Game.Child(folder, "Profiles.lua"), t = Game.Child(folder, Name + ".toc");
-			string und = "Папка " + Name + " изменена вручную или принадлежит другому аддону. Сохраните её копию и проверьте содержимое.";
+			string lua = Game.Child(folder, "Profiles.lua"), t = Game.Child(folder, name + ".toc");
+			string changed = "Папка " + name + " изменена вручную или принадлежит другому аддону. Сохраните её копию и проверьте содержимое.";
 			// Any mismatch stops with a message instead of overwriting: the folder must hold
 			// exactly two entries, stay within the size limits and have a .toc equal to the
 			// expected text.
-			Game.Check(File.Exists(lua) && File.Exists(t) && new FileInfo(lua).Length <= 150000 && new FileInfo(t).Length <= 512 && File.ReadAllText(t) == Toc && Directory.GetFileSystemEntries(folder).Length == 2, und);
+			Game.Check(File.Exists(lua) && File.Exists(t) && new FileInfo(lua).Length <= 150000 && new FileInfo(t).Length <= 512 && File.ReadAllText(t) == toc && Directory.GetFileSystemEntries(folder).Length == 2, changed);
 			string text = File.ReadAllText(lua);
-			Game.Check(text.StartsWith(Prefix, StringComparison.Ordinal) && text.IndexOf('\n') >= Prefix.Length, und);
-			T[] profiles = new JavaScriptSerializer().Deserialize<T[]>(Utf.GetString(Convert.FromBase64String(text.Split('\n')[0].Substring(Prefix.Length))));
+			Game.Check(text.StartsWith(prefix, StringComparison.Ordinal) && text.IndexOf('\n') >= prefix.Length, changed);
+			T[] profiles = new JavaScriptSerializer().Deserialize<T[]>(Utf.GetString(Convert.FromBase64String(text.Split('\n')[0].Substring(prefix.Length))));
 			// The header is accepted only when Generate rebuilds identical text, so edits anywhere
 			// below the header are detected. Generate also re-validates the decoded profiles.
-			Game.Check(Generate(profiles) == text, und);
+			Game.Check(generate(profiles) == text, changed);
 			// hash stays empty when the folder does not exist, and Save compares against that
 			// value.
 			using (SHA256 sha = SHA256.Create()) hash = Convert.ToBase64String(sha.ComputeHash(Utf.GetBytes(text)));
@@ -76,18 +76,18 @@ namespace Circle
 			return new { profiles, people = list, hash, partial = warn };
 		}
 
-		public static void Write(Game g, string Name, string Toc, string text)
+		public static void Write(Game g, string name, string toc, string text)
 		{
 			g.CanWrite();
 			// Files are written with CreateNew inside a uniquely named work folder, so no existing
 			// file is reused. Directory.Delete with recursive false throws if that folder still
 			// has contents after Replace.
 			string folder = Game.Child(g.Work, Guid.NewGuid().ToString("N"));
-			string target = Game.Child(folder, Name); Directory.CreateDirectory(target);
-			foreach (string[] part in new[] { new[] { Name + ".toc", Toc }, new[] { "Profiles.lua", text } })
+			string target = Game.Child(folder, name); Directory.CreateDirectory(target);
+			foreach (string[] part in new[] { new[] { name + ".toc", toc }, new[] { "Profiles.lua", text } })
 			using (var s = new FileStream(Game.Child(target, part[0]), FileMode.CreateNew, FileAccess.Write, FileShare.None))
 			using (var w = new StreamWriter(s, Utf)) w.Write(part[1]);
-			Changes.Replace(g, folder, new[] { Name });
+			Changes.Replace(g, folder, new[] { name });
 			Directory.Delete(folder, false);
 		}
 	}

@@ -81,10 +81,10 @@ public sealed class Package : IDisposable {
   // The final hash covers both the archive and the current install state, so Install refuses if
   // either changed after Preview.
   using(var sha=SHA256.Create())hash=BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(plan))).Replace("-","");
-  // Only files under accepted prefixes are type-checked. extension holds the whole file name, so
+  // Only files under accepted prefixes are type-checked. The whole file name is also compared, so
   // extensionless LICENSE-style names can pass.
-  foreach(var pair in files)if(prefixes.Values.Any(v=>pair.Key.StartsWith(v,StringComparison.OrdinalIgnoreCase))){string extension=Path.GetFileName(pair.Key);
-   Game.Check(allowed.Contains(Path.GetExtension(extension))||new[]{"LICENSE","README","CHANGELOG","COPYING"}.Contains(extension,Game.Ignore),"Неподдерживаемый тип файла: "+extension);}}
+  foreach(var pair in files)if(prefixes.Values.Any(v=>pair.Key.StartsWith(v,StringComparison.OrdinalIgnoreCase))){string name=Path.GetFileName(pair.Key);
+   Game.Check(allowed.Contains(Path.GetExtension(name))||new[]{"LICENSE","README","CHANGELOG","COPYING"}.Contains(name,Game.Ignore),"Неподдерживаемый тип файла: "+name);}}
  public object Preview(string overlap) {
   return new {hash,bytes,items,overlap};}
  /// <summary>

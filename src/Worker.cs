@@ -152,11 +152,10 @@ namespace Circle
 			}
 			catch (WriteFailure ex)
 			{
-				// admin holds the inverse of WindowsAccess.Admin. A non-administrator gets code
-				// write-denied. An administrator, for whom Approve refuses elevation, gets blocked
-				// plus a hint about folder protection and file locks.
-				bool admin = !WindowsAccess.Admin;
-				return js.Serialize(new { ok = false, error = ex.Message + (admin ? "" : "\nПроверьте защиту папки и блокировку файлов."), code = admin ? "write-denied" : "blocked" });
+				// A non-administrator gets code write-denied. An administrator, for whom Approve
+				// refuses elevation, gets blocked plus a hint about folder protection and file locks.
+				bool standardUser = !WindowsAccess.Admin;
+				return js.Serialize(new { ok = false, error = ex.Message + (standardUser ? "" : "\nПроверьте защиту папки и блокировку файлов."), code = standardUser ? "write-denied" : "blocked" });
 			}
 			catch (Exception ex)
 			{
