@@ -152,7 +152,7 @@ public sealed class Host : Form {
             // requests but never alongside another check or an install.
             if (checking || installing) { Reply(message.id, json.Serialize(new { ok = false, error = "Обновление уже выполняется." })); return; }
             checking = true;
-            try { var release = await Task.Run(delegate { return (object)updater.Check(); }); Reply(message.id, json.Serialize(new { ok = true, data = release })); }
+            try { var release = await Task.Run(delegate { return updater.Check(); }); Reply(message.id, json.Serialize(new { ok = true, data = release })); }
             catch (Exception exception) { UpdateError(message.id, exception); }
             finally { checking = false; }
             return;
@@ -170,7 +170,7 @@ public sealed class Host : Form {
                     // post to the page on that thread. They are dropped once the form closes or
                     // falls back.
                     var progress = new Progress<object>(delegate(object info) { if (!IsDisposed && !fallback && web.CoreWebView2 != null) web.CoreWebView2.PostWebMessageAsJson(json.Serialize(new { updateProgress = info })); });
-                    var stage = await Task.Run(delegate { return (string)updater.Download(delegate(string phase, int bytes, int total) { ((IProgress<object>)progress).Report(new { phase, bytes, total }); }); });
+                    var stage = await Task.Run(delegate { return updater.Download(delegate(string phase, int bytes, int total) { ((IProgress<object>)progress).Report(new { phase, bytes, total }); }); });
                     // If the window fell back during the download, the staged files are removed
                     // and no reply is sent.
                     if (fallback) { UpdateClient.Clean(stage); return; }
@@ -202,7 +202,7 @@ public sealed class Host : Form {
     /// message about the app folder; anything else passes its own message through.
     /// </summary>
     void UpdateError(int id, Exception e) {
-        var error = e as System.Net.WebException != null ? UpdateClient.NetworkError((System.Net.WebException)e)
+        var error = e is System.Net.WebException network ? UpdateClient.NetworkError(network)
             : e is UnauthorizedAccessException ? "Нет доступа для записи в папку приложения. Переместите его в личную папку."
             : e.Message;
         Reply(id, json.Serialize(new { ok = false, error }));

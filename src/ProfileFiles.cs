@@ -71,7 +71,7 @@ namespace Circle
 			// error sets partial instead of failing the whole read.
 			try { list.AddRange(Dirs(Game.Child(Game.Child(g.Root, "WTF"), "Account")).SelectMany(a => Dirs(a).SelectMany(r => Dirs(r).Select(c => new { a, r, c })))
 				.Where(d => ValidCharacter(Path.GetFileName(d.c)) && ValidRealm(Path.GetFileName(d.r)))
-				.Select(d => (object)new { character = Path.GetFileName(d.c), realm = Path.GetFileName(d.r) }).Distinct().Take(500)); }
+				.Select(d => new { character = Path.GetFileName(d.c), realm = Path.GetFileName(d.r) }).Distinct().Take(500)); }
 			catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidDataException) { warn = true; }
 			return new { profiles, people = list, hash, partial = warn };
 		}

@@ -60,7 +60,7 @@ namespace Circle
 			// askWindows is accepted only on actions that change add-ons.
 			Game.Check(!r.askWindows || WindowsAccess.IsChange(r), "Эта команда не изменяет аддоны.");
 			// Both picker actions return null when the user cancels.
-			if (r.action == "chooseGame") { var p = FolderPicker.Choose(); return p == null ? null : (object)new Game(p).Snapshot(); }
+			if (r.action == "chooseGame") { var p = FolderPicker.Choose(); return p == null ? null : new Game(p).Snapshot(); }
 			if (r.action == "chooseZip") using (var d = new OpenFileDialog { Title = "Выберите ZIP с аддонами", Filter = "Архивы аддонов (*.zip)|*.zip", RestoreDirectory = true, CheckFileExists = true, Multiselect = false }) return d.ShowDialog() == DialogResult.OK ? d.FileName : null;
 			var g = new Game(r.root);
 			if (r.action == "grantAddonAccess") return AddonAccess.RequestAccess(g);
@@ -101,7 +101,7 @@ namespace Circle
 							{
 								// The using statements that follow take ownership of the stream
 								// and dispose it after the Package.
-								Stream stream = c == null ? (Stream)new FileStream(r.zip, FileMode.Open, FileAccess.Read, FileShare.Read) : Catalog.Open(c, elevated);
+								Stream stream = c == null ? new FileStream(r.zip, FileMode.Open, FileAccess.Read, FileShare.Read) : Catalog.Open(c, elevated);
 								using (stream)
 								using (var pkg = new Package(game, stream))
 								{
