@@ -10,6 +10,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -25,8 +26,8 @@ namespace Circle
         /// it came from, and Change reads the Tag to tell which action to send.
         /// </summary>
         readonly ListView list = new ListView { View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = false, BorderStyle = BorderStyle.None, Dock = DockStyle.Fill };
-        readonly Label path = new Label { AutoEllipsis = true, Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Text = "Выберите папку WoW Circle 3.3.5a с файлом Wow.exe" };
-        readonly Label status = new Label { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, AutoEllipsis = true };
+        readonly Label path = new Label { AutoEllipsis = true, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Text = "Выберите папку WoW Circle 3.3.5a с файлом Wow.exe" };
+        readonly Label status = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
         readonly FlowLayoutPanel bar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
         Button toggle, change, install, refresh, launch, diagnostics, properties;
         readonly CheckBox asAdmin = new CheckBox { Text = "От администратора", Checked = false, Dock = DockStyle.Right, Width = 180 };
@@ -127,7 +128,7 @@ namespace Circle
             StartPosition = FormStartPosition.CenterScreen;
             Font = new Font("Segoe UI", 10F);
             ForeColor = Color.WhiteSmoke; BackColor = Color.FromArgb(15, 13, 12);
-            ClientSize = new System.Drawing.Size(1000, 620); MinimumSize = new System.Drawing.Size(820, 480);
+            ClientSize = new Size(1000, 620); MinimumSize = new Size(820, 480);
             var layout = new TableLayoutPanel { BackColor = BackColor, Dock = DockStyle.Fill, RowCount = 6, ColumnCount = 1, Padding = new Padding(24, 16, 24, 12) };
             // Six rows in the order controls are added below: title 50, path 32, button bar 55,
             // list taking the remaining height (the 0 marker becomes 100 percent), lower buttons
@@ -234,7 +235,7 @@ namespace Circle
             sb.AppendLine("Сохранений — " + current.saved + "    Копий .bak — " + current.backups + "    Ссылок TOC — " + current.checkedRefs);
             if (prior != null)
             {
-                var old = System.Linq.Enumerable.ToDictionary(prior.marks, delegate (SaveStamp m) { return m.id; });
+                var old = prior.marks.ToDictionary(delegate (SaveStamp m) { return m.id; });
                 sb.AppendLine().AppendLine("После /reload");
                 int changed = 0;
                 foreach (SaveStamp now in current.marks)
@@ -278,7 +279,7 @@ namespace Circle
             if (game == null) return;
             var req = new Request { action = "diagnose", root = game.root };
             var first = await Send<Diagnosis>(req);
-            using (var form = new Form { Text = "Диагностика · " + game.root, Font = Font, BackColor = BackColor, ForeColor = ForeColor, StartPosition = FormStartPosition.CenterParent, ClientSize = new System.Drawing.Size(740, 540), MinimumSize = new System.Drawing.Size(480, 380), Padding = new Padding(16) })
+            using (var form = new Form { Text = "Диагностика · " + game.root, Font = Font, BackColor = BackColor, ForeColor = ForeColor, StartPosition = FormStartPosition.CenterParent, ClientSize = new Size(740, 540), MinimumSize = new Size(480, 380), Padding = new Padding(16) })
             {
                 var report = new TextBox { ReadOnly = true, Multiline = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, BackColor = surface, ForeColor = ForeColor, BorderStyle = BorderStyle.None, Text = ReportText(first, null) };
                 var again = new Button { Dock = DockStyle.Bottom, Height = 42, Text = "Сравнить после /reload", BackColor = accent, ForeColor = Color.Black, FlatStyle = FlatStyle.Flat };
@@ -367,7 +368,7 @@ namespace Circle
         async Task Browse()
         {
             CatalogEntry selected = null;
-            using (var form = new Form { Text = "Каталог · WotLK 3.3.5a", StartPosition = FormStartPosition.CenterParent, Font = Font, ClientSize = new System.Drawing.Size(700, 510), MinimumSize = new System.Drawing.Size(520, 410), BackColor = BackColor, ForeColor = ForeColor, Padding = new Padding(16) })
+            using (var form = new Form { Text = "Каталог · WotLK 3.3.5a", StartPosition = FormStartPosition.CenterParent, Font = Font, ClientSize = new Size(700, 510), MinimumSize = new Size(520, 410), BackColor = BackColor, ForeColor = ForeColor, Padding = new Padding(16) })
             {
                 var query = new TextBox { Dock = DockStyle.Top, BackColor = surface, ForeColor = ForeColor, AccessibleName = "Поиск" };
                 var results = new ListBox { Dock = DockStyle.Fill, BackColor = surface, ForeColor = ForeColor, BorderStyle = BorderStyle.None, IntegralHeight = false };
@@ -380,7 +381,7 @@ namespace Circle
                 Action filter = delegate
                 {
                     results.Items.Clear(); selected = null; next.Enabled = false; info.Text = "Нет результатов";
-                    foreach (CatalogEntry entry in System.Linq.Enumerable.OrderBy(Catalog.Entries, delegate (CatalogEntry x) { return x.name; }))
+                    foreach (CatalogEntry entry in Catalog.Entries.OrderBy(delegate (CatalogEntry x) { return x.name; }))
                     {
                         string hay = entry.name + " " + entry.summary + " " + entry.category + " " + entry.alias + " " + entry.folder;
                         if (hay.IndexOf(query.Text.Trim(), StringComparison.OrdinalIgnoreCase) >= 0) results.Items.Add(entry);
@@ -422,7 +423,7 @@ namespace Circle
             using (var form = new Form { Text = "PlanGames · Доступ к аддонам", StartPosition = FormStartPosition.CenterParent, Font = Font, BackColor = BackColor, ForeColor = ForeColor, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(18) })
             {
                 var layout = new TableLayoutPanel { ColumnCount = 1, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Dock = DockStyle.Fill };
-                layout.Controls.Add(new Label { AutoSize = true, MaximumSize = new System.Drawing.Size(500, 0), UseMnemonic = false, Text = "Windows ограничивает запись в папке игры.\n" + root + "\n\nЕсли настроить доступ один раз, все программы вашей учётной записи Windows смогут изменять содержимое трёх папок этой игры.\n\nInterface\\AddOns\nObsavikBackups\n.ObsavikWork\n\nДля разовой установки Windows запросит права только на это действие.", Margin = new Padding(0, 0, 0, 10) });
+                layout.Controls.Add(new Label { AutoSize = true, MaximumSize = new Size(500, 0), UseMnemonic = false, Text = "Windows ограничивает запись в папке игры.\n" + root + "\n\nЕсли настроить доступ один раз, все программы вашей учётной записи Windows смогут изменять содержимое трёх папок этой игры.\n\nInterface\\AddOns\nObsavikBackups\n.ObsavikWork\n\nДля разовой установки Windows запросит права только на это действие.", Margin = new Padding(0, 0, 0, 10) });
                 // Each call appends a full-width button with the given dialog result, so the
                 // buttons stack in call order.
                 Button option(string label, DialogResult result, bool primary) { Button b = new Button { Text = label, DialogResult = result, AutoSize = true, Dock = DockStyle.Fill, FlatStyle = FlatStyle.Flat, ForeColor = primary ? Color.Black : ForeColor, BackColor = primary ? accent : surface, Padding = new Padding(8, 5, 8, 5), Margin = new Padding(0, 6, 0, 0), Cursor = Cursors.Hand }; b.FlatAppearance.BorderSize = 0; layout.Controls.Add(b); return b; }
@@ -449,7 +450,7 @@ namespace Circle
             var preview = await Send<Preview>(new Request { action = "preview", zip = zip, packageId = entry == null ? null : entry.id, root = game.root });
             if (preview.overlap != null && MessageBox.Show(this, preview.overlap, Text, MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK) return;
             string[] selected;
-            using (var form = new Form { Text = "Проверка ZIP · WotLK 3.3.5a", StartPosition = FormStartPosition.CenterParent, Font = Font, ClientSize = new System.Drawing.Size(640, 370), BackColor = BackColor, ForeColor = ForeColor, Padding = new Padding(14) })
+            using (var form = new Form { Text = "Проверка ZIP · WotLK 3.3.5a", StartPosition = FormStartPosition.CenterParent, Font = Font, ClientSize = new Size(640, 370), BackColor = BackColor, ForeColor = ForeColor, Padding = new Padding(14) })
             {
                 var checks = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true, BackColor = surface, ForeColor = ForeColor, BorderStyle = BorderStyle.None, HorizontalScrollbar = true };
                 // Each item starts checked only when its status is "match". Items with status
@@ -471,7 +472,7 @@ namespace Circle
                 if (form.ShowDialog(this) != DialogResult.OK || checks.CheckedIndices.Count == 0) return;
                 // Checked positions are turned back into preview folder names, which relies on the
                 // list order matching preview.items.
-                selected = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<int>(checks.CheckedIndices), delegate (int i) { return preview.items[i].folder; }));
+                selected = checks.CheckedIndices.Cast<int>().Select(delegate (int i) { return preview.items[i].folder; }).ToArray();
             }
             // The preview hash is sent back with the chosen folders, which ties the install to the
             // package that was checked.

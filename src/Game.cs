@@ -118,7 +118,7 @@ namespace Circle {
             Check(File.Exists(exe), "В выбранной папке нет Wow.exe. Укажите корневую папку игры, где лежат Wow.exe и Data.");
             using (var stream = File.Open(exe, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 Check(stream.ReadByte() == 'M' && stream.ReadByte() == 'Z', "Wow.exe не похож на клиент Windows.");
-            var info = System.Diagnostics.FileVersionInfo.GetVersionInfo(exe);
+            var info = FileVersionInfo.GetVersionInfo(exe);
             Version = info.FileVersion ?? "";
             // A file without a version resource reports major part 0 and skips this check. Any
             // other file must be version 3.3.5.
@@ -180,8 +180,8 @@ namespace Circle {
             using (var stream = File.OpenRead(toc)) return Addon.Read(folder, stream);
         }
 
-        public System.Collections.Generic.List<Addon> Scan(string path, System.Collections.Generic.List<string> alerts) {
-            var result = new System.Collections.Generic.List<Addon>();
+        public List<Addon> Scan(string path, List<string> alerts) {
+            var result = new List<Addon>();
             if (!Directory.Exists(path)) return result;
             foreach (string item in Directory.EnumerateDirectories(path).OrderBy(x => x, Ignore)) {
                 string folder = Path.GetFileName(item);
@@ -213,15 +213,14 @@ namespace Circle {
         }
 
         /// <summary>Снимок интерфейса: имя папки, TOC и отсутствующие обязательные модули.</summary>
-        public System.Collections.Generic.List<Addon> ScanInstalled(System.Collections.Generic.List<string> alerts) {
+        public List<Addon> ScanInstalled(List<string> alerts) {
             var items = Scan(Addons, alerts);
-            var present = new System.Collections.Generic.HashSet<string>(
+            var present = new HashSet<string>(
                 items.Select(a => a.folder), Ignore);
             foreach (var addon in items) {
                 // A leading separator yields an empty element, which is filtered out. For "ElvUI,
                 // Ace3 Blizzard_X" with only ElvUI present, the alert lists Ace3.
-                string[] missing = System.Text.RegularExpressions.Regex
-                    .Split(addon.depends, @"[\s,]+")
+                string[] missing = Regex.Split(addon.depends, @"[\s,]+")
                     .Where(d => d.Length > 0 && !d.StartsWith("Blizzard_", StringComparison.OrdinalIgnoreCase) && !present.Contains(d))
                     .Distinct(Ignore).ToArray();
                 if (missing.Length > 0) alerts.Add(addon.folder + " · Не найдены обязательные модули — " + string.Join(", ", missing));
@@ -230,9 +229,9 @@ namespace Circle {
         }
 
         public object Snapshot() {
-            var alerts = new System.Collections.Generic.List<string>();
+            var alerts = new List<string>();
             var installed = ScanInstalled(alerts);
-            var backups = new System.Collections.Generic.List<object>();
+            var backups = new List<object>();
             if (Directory.Exists(Backups)) {
                 // Backups are listed in descending name order, and all their scan problems join
                 // the same alert list.
