@@ -4,14 +4,6 @@
  * can fill them directly.
  */
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Web;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
 
 namespace Circle {
 public sealed class Finding {public string id,level,title,detail;public int count;public List<string> examples=new List<string>();}

@@ -5,7 +5,6 @@
  * sets up the COM dialog without showing it, to report whether folder picking works.
  */
 using System;
-using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 

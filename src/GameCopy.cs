@@ -8,8 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.AccessControl;
-using System.Security.Principal;
 
 namespace Circle {
     /// <summary>Копирование полного комплекта установки игры в отдельное место.</summary>
