@@ -27,7 +27,7 @@ public sealed class Package : IDisposable {
  /// bytes is the running total of declared uncompressed sizes. hash first holds the archive's
  /// SHA-256, then a hash of the install plan.
  /// </summary>
- const long MiB=1048576;readonly ZipArchive archive;readonly Game game;readonly string hash;long bytes;
+ internal const long MiB=1048576;readonly ZipArchive archive;readonly Game game;readonly string hash;long bytes;
  readonly Dictionary<string,ZipArchiveEntry> files=new Dictionary<string,ZipArchiveEntry>(Game.Ignore);
  readonly Dictionary<string,string> prefixes=new Dictionary<string,string>(Game.Ignore);
  readonly Dictionary<ZipArchiveEntry,uint> crcs=new Dictionary<ZipArchiveEntry,uint>();
@@ -167,7 +167,7 @@ public static class Catalog {
   // Exactly one source form must match. If embedded and codeload are both set, the entry is
   // rejected. Otherwise downloadUrl must equal the embedded path, the GitHub codeload archive for
   // repo and rev, or the raw GitHub file at rev and path.
-  Game.Check(p.size>0&&p.size<=128*1048576&&Regex.IsMatch(p.sha256,"^[0-9a-f]{64}$")&&Regex.IsMatch(p.rev,"^[0-9a-f]{40}$")&&Regex.IsMatch(p.repo,@"^[\w.-]+/[\w.-]+$")&&Regex.IsMatch(p.path,@"^(?:[\w-]+/)*[\w.-]+\.zip$")&&(p.embedded&&p.codeload?false:p.embedded?p.downloadUrl=="embedded:"+p.path:p.codeload?p.downloadUrl=="https://codeload.github.com/"+p.repo+"/zip/"+p.rev:p.downloadUrl=="https://raw.githubusercontent.com/"+p.repo+"/"+p.rev+"/"+p.path),"Некорректный источник пакета.");
+  Game.Check(p.size>0&&p.size<=128*Package.MiB&&Regex.IsMatch(p.sha256,"^[0-9a-f]{64}$")&&Regex.IsMatch(p.rev,"^[0-9a-f]{40}$")&&Regex.IsMatch(p.repo,@"^[\w.-]+/[\w.-]+$")&&Regex.IsMatch(p.path,@"^(?:[\w-]+/)*[\w.-]+\.zip$")&&(p.embedded&&p.codeload?false:p.embedded?p.downloadUrl=="embedded:"+p.path:p.codeload?p.downloadUrl=="https://codeload.github.com/"+p.repo+"/zip/"+p.rev:p.downloadUrl=="https://raw.githubusercontent.com/"+p.repo+"/"+p.rev+"/"+p.path),"Некорректный источник пакета.");
   return p;}
  /// <summary>
  /// The stream is rewound before and after hashing, so callers receive it at position zero.
